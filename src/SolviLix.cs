@@ -97,7 +97,7 @@ namespace SolviLix
 
             // The service address set here replaces the field's initial value before any sync can
             // run.
-            mUrl = "https://203.0.113.10/SolviLixService/api/";
+            mUrl = System.Configuration.ConfigurationManager.AppSettings["ServiceUrl"];
 
             BindMonth();
             BindYear();
