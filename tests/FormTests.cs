@@ -138,7 +138,7 @@ namespace SolviLix.Tests
             SyncSettings.gServerUserPWD = "wrong";
             using (Boxes boxes = new Boxes())
             {
-                Record.Exception(() => Open());
+                Open();
                 Assert.Contains("Database Connection not found !", boxes.Texts);
             }
             Assert.Contains("Database Connection not found !", File.ReadAllText(errLog));
@@ -190,7 +190,7 @@ namespace SolviLix.Tests
                     catch (InvalidOperationException) { continue; }
                     foreach (Form box in open.Where(f => f.GetType().Name == "MessageBoxForm" && f.Visible && seen.Add(f)))
                     {
-                        lock (Texts) Texts.Add(Field<string>(box, "msgbox_text"));
+                        Texts.Add(Field<string>(box, "msgbox_text"));
                         DialogResult answer = Field<MessageBoxButtons>(box, "msgbox_buttons") == MessageBoxButtons.OK ? DialogResult.OK : answers.Dequeue();
                         box.BeginInvoke(new Action(() => box.DialogResult = answer));
                     }
@@ -200,7 +200,6 @@ namespace SolviLix.Tests
 
             public void Dispose()
             {
-                Thread.Sleep(200);
                 done = true;
                 thread.Join();
             }
