@@ -280,6 +280,7 @@ namespace SqlServerStandIn
                 }
                 var columns = reader.GetColumnSchema();
                 char[] kinds = new char[columns.Count];
+                byte[] precisions = new byte[columns.Count], scales = new byte[columns.Count];
                 w.Write((byte)0x81);
                 w.Write((ushort)columns.Count);
                 for (int i = 0; i < columns.Count; i++)
@@ -292,8 +293,9 @@ namespace SqlServerStandIn
                     else if (type == typeof(decimal))
                     {
                         kinds[i] = 'd';
-                        byte precision = (byte)Math.Min(38, columns[i].NumericPrecision ?? 38);
-                        w.Write(new byte[] { 0x6A, 17, precision, (byte)Math.Min(precision, columns[i].NumericScale ?? 0) });
+                        precisions[i] = (byte)Math.Min(38, columns[i].NumericPrecision ?? 38);
+                        scales[i] = (byte)Math.Min(precisions[i], columns[i].NumericScale ?? 0);
+                        w.Write(new byte[] { 0x6A, 17, precisions[i], scales[i] });
                     }
                     else if (type == typeof(double) || type == typeof(float)) { kinds[i] = 'f'; w.Write(new byte[] { 0x6D, 8 }); }
                     else if (type == typeof(DateTime)) { kinds[i] = 't'; w.Write(new byte[] { 0x6F, 8 }); }
@@ -305,13 +307,13 @@ namespace SqlServerStandIn
                 {
                     w.Write((byte)0xD1);
                     for (int i = 0; i < kinds.Length; i++)
-                        WriteValue(kinds[i], reader.IsDBNull(i) ? null : reader.GetValue(i), columns[i].NumericPrecision, columns[i].NumericScale);
+                        WriteValue(kinds[i], reader.IsDBNull(i) ? null : reader.GetValue(i), precisions[i], scales[i]);
                 }
                 Done(More | Count, rows);
             }
         }
 
-        void WriteValue(char kind, object value, int? precision, int? scale)
+        void WriteValue(char kind, object value, byte precision, byte scale)
         {
             if (value == null)
             {
@@ -324,8 +326,7 @@ namespace SqlServerStandIn
                 case 'i': w.Write((byte)4); w.Write(Convert.ToInt32(value)); break;
                 case 'f': w.Write((byte)8); w.Write(Convert.ToDouble(value)); break;
                 case 'd':
-                    int p = Math.Min(38, precision ?? 38);
-                    SqlDecimal number = SqlDecimal.ConvertToPrecScale(new SqlDecimal((decimal)value), p, Math.Min(p, scale ?? 0));
+                    SqlDecimal number = SqlDecimal.ConvertToPrecScale(new SqlDecimal((decimal)value), precision, scale);
                     w.Write((byte)17);
                     w.Write((byte)(number.IsPositive ? 1 : 0));
                     foreach (int part in number.Data) w.Write(part);
