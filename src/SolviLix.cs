@@ -104,9 +104,6 @@ namespace SolviLix
             lblMsg.Text = "";
             btnGenTbl.Enabled = true;
             btnSyncData.Enabled = true;
-            // The background worker updates labels and buttons directly, which throws without this
-            // setting.
-            Control.CheckForIllegalCrossThreadCalls = false;
         }
 
         // Binding month dropdown list
@@ -153,11 +150,22 @@ namespace SolviLix
             lblMsg.Visible = false;
         }
 
+        // Runs a step of the background worker that touches the form, its controls or a message
+        // box on the form's own thread, and waits for it.
+        private T OnUiThread<T>(Func<T> step)
+        {
+            return (T)Invoke(step);
+        }
+
+        private void OnUiThread(Action step)
+        {
+            Invoke(step);
+        }
+
         private void btnGenTbl_Click(object sender, EventArgs e)
         {
             // mEvent must be set before RunWorkerAsync, because DoWork reads it to choose the job.
             mEvent = "gen";
-            Control.CheckForIllegalCrossThreadCalls = false;
             // RunWorkerAsync throws if the worker is still busy. The buttons are disabled during a
             // run to prevent that.
             backgroundWorker1.RunWorkerAsync();
@@ -166,7 +174,6 @@ namespace SolviLix
         private void btnSyncData_Click(object sender, EventArgs e)
         {
             mEvent = "sync";
-            Control.CheckForIllegalCrossThreadCalls = false;
             backgroundWorker1.RunWorkerAsync();
         }
 
@@ -201,7 +208,7 @@ namespace SolviLix
             {
                 // The month text comes from the combo box, which holds the current culture's
                 // abbreviated names, and Convert.ToDateTime parses it with the same culture.
-                mFrom = Convert.ToDateTime("01-" + cmbMonth.Text.ToString() + "-" + mYear.ToString());
+                mFrom = Convert.ToDateTime("01-" + OnUiThread(() => cmbMonth.Text.ToString()) + "-" + mYear.ToString());
                 // Gives the last day of the chosen month: the first of the next month minus one
                 // day. The string round trip removes the time part.
                 mTo = Convert.ToDateTime(mFrom.AddMonths(1).AddDays(-1).ToString(mDateFormat));
@@ -217,14 +224,14 @@ namespace SolviLix
                 if (mDataReader.HasRows)
                 {
                     mDataReader.Close();
-                    lblMsg.Text = "Generating Data Please Wait...";
+                    OnUiThread(() => lblMsg.Text = "Generating Data Please Wait...");
                     mQry = string.Format("IF EXISTS(SELECT * FROM {0}.INFORMATION_SCHEMA.TABLES WHERE TABLE_NAME = '{1}') SELECT 1 ELSE SELECT 0", SyncSettings.gSyncDBName, mSyncTableName);
                     int mRecCount = lib.RecordCount(mQry);
                     // An existing report for this month is replaced only on Yes. No returns before
                     // any table is dropped, although the finally block still runs.
                     if (mRecCount == 1)
                     {
-                        DialogResult buttonPopup = MessageBox.Show("Table already exists.\nDo you want to Overwrite it?", "DorreTra", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk);
+                        DialogResult buttonPopup = OnUiThread(() => MessageBox.Show("Table already exists.\nDo you want to Overwrite it?", "DorreTra", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk));
                         if (buttonPopup == DialogResult.Yes)
                         {
                             lib.DropTable(mTableName);
@@ -408,12 +415,12 @@ namespace SolviLix
                     mQry = string.Format("select * into [{0}].dbo.{1} from {2}", SyncSettings.gSyncDBName, mSyncTableName, mTableName);
                     lib.ExecuteQuery(mQry, CommandType.Text);
 
-                    MessageBox.Show(this, "Data Generated Successfully.", "DorreTra", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    OnUiThread(() => MessageBox.Show(this, "Data Generated Successfully.", "DorreTra", MessageBoxButtons.OK, MessageBoxIcon.Asterisk));
                 }
                 else
                 {
                     mDataReader.Close();
-                    MessageBox.Show("No Record Available.", "DorreTra", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    OnUiThread(() => MessageBox.Show("No Record Available.", "DorreTra", MessageBoxButtons.OK, MessageBoxIcon.Asterisk));
                 }
             }
             catch (SqlException ex)
@@ -421,15 +428,15 @@ namespace SolviLix
                 // SQL errors are written together with the last query text, so the failing
                 // statement can be found from the log.
                 lib.CreateErroLog(ex.ToString() + Environment.NewLine + mQry, "ErrLogGenTable.txt");
-                MessageBox.Show(this, ex.ToString(), "DorreTra", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                OnUiThread(() => MessageBox.Show(this, ex.ToString(), "DorreTra", MessageBoxButtons.OK, MessageBoxIcon.Warning));
                 // After any error the form closes.
-                this.Close();
+                OnUiThread(() => this.Close());
             }
             catch (Exception ex)
             {
                 lib.WriteErroLog(ex);
-                MessageBox.Show(this, ex.ToString(), "DorreTra", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-                this.Close();
+                OnUiThread(() => MessageBox.Show(this, ex.ToString(), "DorreTra", MessageBoxButtons.OK, MessageBoxIcon.Warning));
+                OnUiThread(() => this.Close());
             }
             finally
             {
@@ -439,7 +446,7 @@ namespace SolviLix
                 lib.DropTable(strMonthPendingOrder);
                 lib.DropTable(strMonthPendingOrderSL);
                 lib.DropTable(mTableName);
-                EnableBtn();
+                OnUiThread(EnableBtn);
             }
         }
 
@@ -473,7 +480,7 @@ namespace SolviLix
                         mStart = lib.RecordCount(string.Format("SELECT count(*) as [srno] from {0} where Generated is null or Generated='' or Generated='N'", rTableName));
                         if (mStart > 0)
                         {
-                            lblMsg.Text = "Syncing Data Please Wait...";
+                            OnUiThread(() => lblMsg.Text = "Syncing Data Please Wait...");
                             lib.DropTable(mTableName);
                             // The work copy is dropped first because SELECT INTO fails if the
                             // target table already exists.
@@ -587,7 +594,7 @@ namespace SolviLix
                                     mCIMDataTable.Dispose();
                                 }
                             }
-                            MessageBox.Show(this, string.Format("{0} Data {1} Sync Successfully.", rTableName, mStart), "DorreTra");
+                            OnUiThread(() => MessageBox.Show(this, string.Format("{0} Data {1} Sync Successfully.", rTableName, mStart), "DorreTra"));
                             // Leaves the loop after one pass over the batches, even if some
                             // batches failed.
                             break;
@@ -596,7 +603,7 @@ namespace SolviLix
                         {
                             // When nothing is unsent, the user may reset every row to 'N'. The
                             // while loop then runs again and uploads the whole table.
-                            DialogResult buttonPopup = MessageBox.Show("Data already Sync.\nDo you want to re-upload it?", "DorreTra", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk);
+                            DialogResult buttonPopup = OnUiThread(() => MessageBox.Show("Data already Sync.\nDo you want to re-upload it?", "DorreTra", MessageBoxButtons.YesNo, MessageBoxIcon.Asterisk));
                             if (buttonPopup == DialogResult.Yes)
                             {
                                 lib.ExecuteQuery(string.Format("Update {0} set Generated='N'", rTableName), CommandType.Text);
@@ -607,18 +614,18 @@ namespace SolviLix
                 }
                 else
                 {
-                    MessageBox.Show("Table " + rTableName + " does not exists.", "DorreTra", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    OnUiThread(() => MessageBox.Show("Table " + rTableName + " does not exists.", "DorreTra", MessageBoxButtons.OK, MessageBoxIcon.Warning));
                 }
             }
             catch (SqlException ex)
             {
                 lib.CreateErroLog(ex.ToString(), "ErrLogUpData.txt");
-                MessageBox.Show(this, ex.ToString(), "DorreTra", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                OnUiThread(() => MessageBox.Show(this, ex.ToString(), "DorreTra", MessageBoxButtons.OK, MessageBoxIcon.Warning));
             }
             catch (Exception ex)
             {
                 lib.WriteErroLog(ex);
-                MessageBox.Show(this, ex.ToString(), "DorreTra", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                OnUiThread(() => MessageBox.Show(this, ex.ToString(), "DorreTra", MessageBoxButtons.OK, MessageBoxIcon.Warning));
             }
             finally
             {
@@ -626,37 +633,43 @@ namespace SolviLix
                 lib.DropTable(mTableName);
                 mCIMDataTable.Dispose();
                 SyncSettings.mStrResponse = "";
-                EnableBtn();
+                OnUiThread(EnableBtn);
             }
         }
 
         //A background thread for data generating process
         private void backgroundWorker1_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
-            this.Cursor = Cursors.WaitCursor;
-            lblMsg.Text = "";
-            btnGenTbl.Enabled = false;
-            btnSyncData.Enabled = false;
+            OnUiThread(() =>
+            {
+                this.Cursor = Cursors.WaitCursor;
+                lblMsg.Text = "";
+                btnGenTbl.Enabled = false;
+                btnSyncData.Enabled = false;
+            });
 
             // Any value other than gen or sync only re-enables the buttons.
             if (mEvent.ToLower() == "gen")
             {
-                lblMsg.Visible = true;
+                OnUiThread(() => lblMsg.Visible = true);
                 GenerateData(); //generatting the data for the CIM report
             }
             else if (mEvent.ToLower() == "sync")
             {
-                lblMsg.Visible = true;
+                OnUiThread(() => lblMsg.Visible = true);
                 SyncData();//sending gennerated data to the sync service
             }
             else
             {
-                EnableBtn();
+                OnUiThread(EnableBtn);
             }
-            lblMsg.Text = "";
-            btnGenTbl.Enabled = true;
-            btnSyncData.Enabled = true;
-            this.Cursor = Cursors.Default;
+            OnUiThread(() =>
+            {
+                lblMsg.Text = "";
+                btnGenTbl.Enabled = true;
+                btnSyncData.Enabled = true;
+                this.Cursor = Cursors.Default;
+            });
         }
 
         private void backgroundWorker1_ProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e)

@@ -22,6 +22,7 @@ namespace SolviLix.Tests
         public FormTests()
         {
             Program.ReadSettings();
+            Control.CheckForIllegalCrossThreadCalls = true;
         }
 
         public void Dispose()
@@ -53,7 +54,8 @@ namespace SolviLix.Tests
             return form;
         }
 
-        // Clicks a button and waits for the job it starts, answering the message boxes in turn.
+        // Clicks a button and waits for the job it starts, answering the message boxes in turn,
+        // which must be shown on the form's thread.
         static List<string> Click(Form form, string button, params DialogResult[] answers)
         {
             using (Boxes boxes = new Boxes(answers))
@@ -62,6 +64,7 @@ namespace SolviLix.Tests
                 BackgroundWorker worker = Field<BackgroundWorker>(form, "backgroundWorker1");
                 for (DateTime end = DateTime.Now.AddSeconds(60); worker.IsBusy && DateTime.Now < end; Thread.Sleep(20))
                     Application.DoEvents();
+                Assert.False(boxes.OffTheFormThread);
                 return boxes.Texts;
             }
         }
@@ -169,6 +172,8 @@ namespace SolviLix.Tests
         sealed class Boxes : IDisposable
         {
             public readonly List<string> Texts = new List<string>();
+            public volatile bool OffTheFormThread;
+            readonly Thread formThread = Thread.CurrentThread;
             readonly Queue<DialogResult> answers;
             readonly Thread thread;
             volatile bool done;
@@ -192,7 +197,7 @@ namespace SolviLix.Tests
                     {
                         Texts.Add(Field<string>(box, "msgbox_text"));
                         DialogResult answer = Field<MessageBoxButtons>(box, "msgbox_buttons") == MessageBoxButtons.OK ? DialogResult.OK : answers.Dequeue();
-                        box.BeginInvoke(new Action(() => box.DialogResult = answer));
+                        box.BeginInvoke(new Action(() => { OffTheFormThread |= Thread.CurrentThread != formThread; box.DialogResult = answer; }));
                     }
                     Thread.Sleep(50);
                 }
