@@ -459,7 +459,7 @@ namespace SolviLix
             DataTable mCIMDataTable = new DataTable();
             JObject mJresulttoken = new JObject();
             SqlTransaction objTran;
-            int mStart = 0, mEnd = 0, mLoops = 0, mMaxRow = 50000, mMaxSrNo = 0;
+            int mStart = 0, mEnd = 0, mLoops = 0, mMaxRow = 50000, mMaxSrNo = 0, mMinSrNo = 0;
 
             strMonth = (mMonth < 10) ? "0" + mMonth.ToString() : mMonth.ToString();
             // The report table is named CIM_<partner>_<year>_<two-digit month> in the sync
@@ -522,6 +522,8 @@ namespace SolviLix
                                 // Reads the last row's srno before the column is removed. An empty
                                 // page would throw here, so the batch count must not exceed the
                                 // rows actually copied.
+                                // This batch holds the srno above mMinSrNo up to mMaxSrNo.
+                                mMinSrNo = mMaxSrNo;
                                 mMaxSrNo = Convert.ToInt32(mCIMDataTable.Rows[mCIMDataTable.Rows.Count - 1]["srno"].ToString());
                                 // srno is only a paging key for this copy and is removed so it is
                                 // not part of the uploaded JSON.
@@ -569,10 +571,10 @@ namespace SolviLix
                                         {
                                             try
                                             {
-                                                // Rows are matched on Trntype, Acno and Itemc only.
-                                                // Every report row sharing those three values is
-                                                // marked 'Y', even when its Vtype or month differ.
-                                                mQry = string.Format("update t set t.Generated='Y' from {0} t inner join {1} zz on (t.Trntype=zz.Trntype and t.Acno=zz.Acno and t.Itemc=zz.Itemc)", rTableName, mStrFileData);
+                                                // Rows are matched on the Trntype, Acno and Itemc
+                                                // that the service returns, and only the rows of
+                                                // this batch, told apart by Vtype, are marked 'Y'.
+                                                mQry = string.Format("update t set t.Generated='Y' from {0} t inner join {1} zz on (t.Trntype=zz.Trntype and t.Acno=zz.Acno and t.Itemc=zz.Itemc) inner join {2} w on (w.Trntype=t.Trntype and w.Vtype=t.Vtype and w.Acno=t.Acno and w.Itemc=t.Itemc) where w.srno>{3} and w.srno<={4}", rTableName, mStrFileData, mTableName, mMinSrNo, mMaxSrNo);
                                                 lib.ExecuteQuery(mQry, ref objTran, 0L);
 
                                                 objTran.Commit();
