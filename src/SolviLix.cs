@@ -113,26 +113,26 @@ namespace SolviLix
 
             for (int i = 1; i <= 12; i++)
             {
-                dictionary.Add(i.ToString(), System.Globalization.DateTimeFormatInfo.CurrentInfo.GetAbbreviatedMonthName(i).ToString());
+                dictionary.Add(i.ToString(), System.Globalization.DateTimeFormatInfo.CurrentInfo.GetAbbreviatedMonthName(i));
             }
             cmbMonth.DataSource = new BindingSource(dictionary, null);
             cmbMonth.DisplayMember = "value";
             cmbMonth.ValueMember = "key";
             // Defaults to the previous month.
-            cmbMonth.SelectedIndex = cmbMonth.FindString(DateTime.Now.AddMonths(-1).ToString("MMM").ToString());
+            cmbMonth.SelectedIndex = cmbMonth.FindString(DateTime.Now.AddMonths(-1).ToString("MMM"));
             mMonth = cmbMonth.SelectedIndex + 1;
         }
 
         // Binding year dropdown list
         private void BindYear()
         {
-            cmbYear.Items.Add(DateTime.Now.ToString("yyyy").ToString());
-            cmbYear.Items.Add(DateTime.Now.AddYears(-1).ToString("yyyy").ToString());
+            cmbYear.Items.Add(DateTime.Now.ToString("yyyy"));
+            cmbYear.Items.Add(DateTime.Now.AddYears(-1).ToString("yyyy"));
             // When the previous month is December, the year defaults to last year.
             if (mMonth == 12)
-                cmbYear.SelectedIndex = cmbYear.FindString(DateTime.Now.AddYears(-1).ToString("yyyy").ToString());
+                cmbYear.SelectedIndex = cmbYear.FindString(DateTime.Now.AddYears(-1).ToString("yyyy"));
             else
-                cmbYear.SelectedIndex = cmbYear.FindString(DateTime.Now.ToString("yyyy").ToString());
+                cmbYear.SelectedIndex = cmbYear.FindString(DateTime.Now.ToString("yyyy"));
             // mYear and mMonth must be set here too, because the SelectedIndexChanged handlers
             // might not have run yet.
             mYear = Convert.ToInt32(cmbYear.SelectedItem.ToString());
@@ -208,7 +208,7 @@ namespace SolviLix
             {
                 // The month text comes from the combo box, which holds the current culture's
                 // abbreviated names, and Convert.ToDateTime parses it with the same culture.
-                mFrom = Convert.ToDateTime("01-" + OnUiThread(() => cmbMonth.Text.ToString()) + "-" + mYear.ToString());
+                mFrom = Convert.ToDateTime("01-" + OnUiThread(() => cmbMonth.Text) + "-" + mYear.ToString());
                 // Gives the last day of the chosen month: the first of the next month minus one
                 // day. The string round trip removes the time part.
                 mTo = Convert.ToDateTime(mFrom.AddMonths(1).AddDays(-1).ToString(mDateFormat));
@@ -350,7 +350,6 @@ namespace SolviLix
                     }
                     //-- this query create temporary table to generate FtpData data.--//
                     mQry = "insert into " + strMonthFtp + "(Vtype,vdt,vno,Acno,itemc,QtyOrdered,RefVtype,Refvdt,RefVno)\r\n                        select vtype,vdt,vno,acno,itemc,qtyOrdered,RefVtype,refvdt,refvno from [" + SyncSettings.gDBaseName + "].dbo.FtpDataUpd f with(nolock)\r\n                        Where f.vdt between '" + mFrom.ToString(mDateFormat) + "' and '" + mTo.ToString(mDateFormat) + "'";
-                    ;
                     lib.ExecuteQuery(mQry, CommandType.Text);
 
                     // Pending-order values are set first, and the FTP match below then overwrites
@@ -401,7 +400,7 @@ namespace SolviLix
                             // Each extra column gets the count of pending orders whose uid equals
                             // the column name.
                             mQry = mQry + string.Format(@"Update c set c.{0}= isnull((select Count(p.ordno) from {1} p  where p.itemc = c.itemc and p.acno = c.acno and p.uid ='{0}'),0) 
-                            from {2} c where c.trntype = 'SB';", fl.ToString(), strMonthPendingOrder, mTableName);
+                            from {2} c where c.trntype = 'SB';", fl, strMonthPendingOrder, mTableName);
                         }
                         if (mQry != "")
                             lib.ExecuteQuery(mQry, CommandType.Text);
@@ -550,7 +549,7 @@ namespace SolviLix
                                     mJresulttoken = JObject.Parse(SyncSettings.mStrResponse);
                                     SyncSettings.mStrResponse = "";
                                     mJsonData = mJresulttoken.GetValue("Result").ToString();
-                                    mCIMDataTable = (DataTable)JsonConvert.DeserializeObject(mJsonData, (typeof(DataTable)));
+                                    mCIMDataTable = JsonConvert.DeserializeObject<DataTable>(mJsonData);
                                     // Only rows the service returned are marked sent. An empty
                                     // result leaves the whole batch unsent.
                                     if (mCIMDataTable.Rows.Count > 0)

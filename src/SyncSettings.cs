@@ -4,13 +4,13 @@ namespace SolviLix
 {
     public static class SyncSettings
     {
-        public static int gInterval = Convert.ToInt32("1");
+        public static int gInterval = 1;
         public static string mConnString = "";
         /// <summary>
         /// Built from the application's base directory, so the ErrLog folder sits beside the
         /// executable no matter what the current working directory is.
         /// </summary>
-        public static string mDir = System.AppDomain.CurrentDomain.BaseDirectory.ToString().Trim() + "\\ErrLog";
+        public static string mDir = System.AppDomain.CurrentDomain.BaseDirectory.Trim() + "\\ErrLog";
         public static string mStrResponse = "";
         public static int mStatusCode = 400;
         public static string gServerName = "";
