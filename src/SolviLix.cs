@@ -183,7 +183,7 @@ namespace SolviLix
             string mTableName = "", mSyncTableName = "", strMonth = "";
             string mQry = "", strMonthFtp = "", strMonthSalePur = "", strMonthPendingOrder = "", strMonthPendingOrderSL = "";
             SqlDataReader mDataReader;
-            List<string> lstFiles = new List<string>();
+            List<string> lstOrdTypes = new List<string>();
             // Pads the month to two digits, so 3 becomes "03" and table names sort and match
             // across runs.
             strMonth = (mMonth < 10) ? "0" + mMonth.ToString() : mMonth.ToString();
@@ -291,9 +291,9 @@ namespace SolviLix
                         while (mDataReader.Read())
                         {
                             // Each distinct Ordtype becomes an extra int column on the report, and
-                            // is kept in lstFiles so its count can be filled in later.
+                            // is kept in lstOrdTypes so its count can be filled in later.
                             mQry = mQry + string.Format("alter Table {0} add {1} int;", mTableName, mDataReader["Ordtype"].ToString());
-                            lstFiles.Add(mDataReader["Ordtype"].ToString());
+                            lstOrdTypes.Add(mDataReader["Ordtype"].ToString());
                         }
                         mDataReader.Close();
                         if (mQry != "")
@@ -395,12 +395,12 @@ namespace SolviLix
                     mQry = "";
                     if (isApollo)
                     {
-                        foreach (string fl in lstFiles)
+                        foreach (string ordType in lstOrdTypes)
                         {
                             // Each extra column gets the count of pending orders whose uid equals
                             // the column name.
                             mQry = mQry + string.Format(@"Update c set c.{0}= isnull((select Count(p.ordno) from {1} p  where p.itemc = c.itemc and p.acno = c.acno and p.uid ='{0}'),0) 
-                            from {2} c where c.trntype = 'SB';", fl, strMonthPendingOrder, mTableName);
+                            from {2} c where c.trntype = 'SB';", ordType, strMonthPendingOrder, mTableName);
                         }
                         if (mQry != "")
                             lib.ExecuteQuery(mQry, CommandType.Text);
