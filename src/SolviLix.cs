@@ -559,7 +559,7 @@ namespace SolviLix
                                         // empty table with just the Trntype, Acno and Itemc
                                         // columns to receive the accepted keys.
                                         lib.ExecuteQuery(string.Format("select top 1 Trntype,Acno,Itemc into {0} from {1} with(nolock) where acno=-9999 and Itemc=-9999 and Trntype='xx'", mStrFileData, rTableName), CommandType.Text);
-                                        // The same impossible filter is passed, presumably so the
+                                        // The same impossible filter is passed so the
                                         // bulk insert can take its column layout from the empty
                                         // key table.
                                         lib.SqlBulkInsert(mCIMDataTable, mStrFileData, string.Format("select top 1 Trntype,Acno,Itemc from {0} with(nolock) where acno=-9999 and Itemc=-9999 and Trntype='xx'", rTableName));
